@@ -43,8 +43,7 @@ namespace SyncDataloggerTime
             // Enforces a floor of 10 ms between polls.
             if (DelayTime < 10) DelayTime = 10;
             StationName = ConfigurationManager.AppSettings["StationName"];
-            // The connection always uses port 3306. The DbPort value read above is not passed in.
-            connectstring = GetQuery.GetConnectString(DbHost, DbName, DbUser, DbPassword, 3306);
+            connectstring = GetQuery.GetConnectString(DbHost, DbName, DbUser, DbPassword, DbPort);
 
             logger.Info("Initilize config sucess  !!!! ");
 
