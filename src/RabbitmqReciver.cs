@@ -38,11 +38,11 @@ namespace SyncDataloggerTime
         {
             try
             {
-                // Only HostName, UserName and Password are applied. Port and virtual host stay at
-                // the client defaults.
                 m_factory = new ConnectionFactory() { HostName = m_server };
                 m_factory.UserName = m_user;
                 m_factory.Password = m_password;
+                m_factory.Port = m_nPort;
+                m_factory.VirtualHost = m_virtualHost;
                 m_factory.AutomaticRecoveryEnabled = true;
 
                 m_connection = m_factory.CreateConnection();
