@@ -1,5 +1,6 @@
 using System;
 using System.Net;
+using System.Threading;
 using System.Threading.Tasks;
 using SyncDataloggerTime;
 using Xunit;
@@ -16,6 +17,15 @@ namespace SyncDataloggerTime.Tests
     {
         public static readonly string ConnectString =
             GetQuery.GetConnectString("127.0.0.1", "ETC_MTC_LANE", "lane", "lane", 3306);
+
+        /// <summary>
+        /// Polls done every 100 ms for up to 30 s.
+        /// </summary>
+        public static bool WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
+            return done();
+        }
 
         /// <summary>
         /// Answers every request on a free loopback port with answer(request), and gives the root URL.

@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Threading;
 using MySql.Data.MySqlClient;
 using SyncDataloggerTime;
 using Xunit;
@@ -53,10 +52,13 @@ namespace SyncDataloggerTime.Tests
             }
         }
 
-        static bool WaitFor(Func<bool> done)
+        static void ClearRows()
         {
-            for (int i = 0; i < 300 && !done(); i++) Thread.Sleep(100);
-            return done();
+            using (var conn = new MySqlConnection(Lane.ConnectString))
+            {
+                conn.Open();
+                new MySqlCommand("DELETE FROM tc_transaction", conn).ExecuteNonQuery();
+            }
         }
 
         static bool Holds(string file, byte[] bytes)
@@ -70,11 +72,7 @@ namespace SyncDataloggerTime.Tests
         {
             string work = Directory.CreateTempSubdirectory().FullName;
             string store = Directory.CreateDirectory(Path.Combine(work, "images")).FullName;
-            using (var conn = new MySqlConnection(Lane.ConnectString))
-            {
-                conn.Open();
-                new MySqlCommand("DELETE FROM tc_transaction", conn).ExecuteNonQuery();
-            }
+            ClearRows();
             string root;
             using (var server = Lane.Serve(request => Encoding.ASCII.GetBytes("image of " + request.Url.AbsolutePath), out root))
             {
@@ -87,7 +85,7 @@ namespace SyncDataloggerTime.Tests
                 var process = Start(work, store, new StringBuilder());
                 try
                 {
-                    Assert.True(WaitFor(() => Holds(firstFile, Encoding.ASCII.GetBytes("image of /a.jpg"))
+                    Assert.True(Lane.WaitFor(() => Holds(firstFile, Encoding.ASCII.GetBytes("image of /a.jpg"))
                         && Holds(secondFile, Encoding.ASCII.GetBytes("image of /b.jpg"))));
                 }
                 finally { process.Kill(); process.WaitForExit(); }
@@ -100,12 +98,13 @@ namespace SyncDataloggerTime.Tests
                 process = Start(work, store, output);
                 try
                 {
-                    Assert.True(WaitFor(() => Holds(Path.Combine(store, "ST1_" + third + "_T1-C.jpg"), Encoding.ASCII.GetBytes("image of /c.jpg"))));
+                    Assert.True(Lane.WaitFor(() => Holds(Path.Combine(store, "ST1_" + third + "_T1-C.jpg"), Encoding.ASCII.GetBytes("image of /c.jpg"))));
                 }
                 finally { process.Kill(); process.WaitForExit(); }
                 lock (output) Assert.Contains("Get data start index : " + second + " ", output.ToString());
                 Assert.False(File.Exists(firstFile));
             }
+            ClearRows();
         }
 
         [Fact]

@@ -38,7 +38,8 @@ namespace SyncDataloggerTime.Tests
             Assert.True(sender.IsConnect());
             Assert.True(sender.PushMessage(Bytes("one")));
             Assert.True(sender.PushMessage(Bytes("two")));
-            Assert.Equal(2, sender.GetQueueSize());
+            // The broker counts a routed message a moment after the publish.
+            Assert.True(Lane.WaitFor(() => sender.GetQueueSize() == 2));
             sender.Disconnect();
             Assert.False(sender.IsConnect());
         }
