@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
 using System.Text;
 using MySql.Data.MySqlClient;
 using SyncDataloggerTime;
