@@ -55,7 +55,7 @@ namespace SyncDataloggerTime
         }
 
         /// <summary>
-        /// Reads at most 20 rows with AUTO_ID at or above index, oldest TRANS_BEGIN first.
+        /// Reads at most 20 rows with AUTO_ID at or above index, lowest AUTO_ID first.
         /// </summary>
         public static List<VehicleInfo> GetVehicleList(string connectString, string barcodeFilter, int index)
         {
@@ -71,7 +71,7 @@ namespace SyncDataloggerTime
                     conn.Open();
                     // barcodeFilter is pasted into the WHERE clause as raw SQL, so it must be a
                     // complete boolean condition.
-                    string SQL = string.Format(@"SELECT AUTO_ID, TRANS_VEH_NUMBER,TRANS_MIX_IMG_LINK from tc_transaction WHERE AUTO_ID >= {0} and {1} ORDER BY TRANS_BEGIN ASC LIMIT 20", index, barcodeFilter);
+                    string SQL = string.Format(@"SELECT AUTO_ID, TRANS_VEH_NUMBER,TRANS_MIX_IMG_LINK from tc_transaction WHERE AUTO_ID >= {0} and {1} ORDER BY AUTO_ID ASC LIMIT 20", index, barcodeFilter);
                     MySqlCommand command = new MySqlCommand(SQL, conn);
 
                     rdr = command.ExecuteReader();
@@ -80,10 +80,9 @@ namespace SyncDataloggerTime
                     {
                         VehicleInfo info = new VehicleInfo();
                         info.AUTO_ID = rdr.GetInt32(0);
-                        // GetString throws on a NULL column. The catch below then returns only the
-                        // rows read before that point.
-                        info.TRANS_VEH_NUMBER = rdr.GetString(1);
-                        info.TRANS_MIX_IMG_LINK = rdr.GetString(2);
+                        // A NULL column is read as null.
+                        info.TRANS_VEH_NUMBER = rdr.IsDBNull(1) ? null : rdr.GetString(1);
+                        info.TRANS_MIX_IMG_LINK = rdr.IsDBNull(2) ? null : rdr.GetString(2);
                         lstVehicleInfo.Add(info);
                     }
                 }

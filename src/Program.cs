@@ -80,13 +80,11 @@ namespace SyncDataloggerTime
                             fileName = Path.Combine(StoreFolder, fileName);
                             using (var client = new WebClient())
                             {
-                                // The download is started but not awaited. The WebClient is
-                                // disposed right after, and download errors are not raised here.
-                                client.DownloadFileAsync(new Uri(info.TRANS_MIX_IMG_LINK), fileName);
+                                // A failed download throws here and is logged below.
+                                await client.DownloadFileTaskAsync(new Uri(info.TRANS_MIX_IMG_LINK), fileName);
                             }
-                            // index advances once the download is started, whether or not the file
-                            // is written. The next query still returns this row again because of
-                            // ">=".
+                            // index advances once the file is written. The next query still
+                            // returns this row again because of ">=".
                             index = info.AUTO_ID;
                         }
                         catch (Exception ex)

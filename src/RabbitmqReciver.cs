@@ -124,6 +124,7 @@ namespace SyncDataloggerTime
             {
                 // On any failure this rebuilds the connection and returns 0, so 0 can mean either
                 // an empty queue or an error.
+                if (m_connection != null) m_connection.Abort();
                 m_connection = null;
                 Initialization();
                 logger.Error("GetQueueSize : " + ex.Message);

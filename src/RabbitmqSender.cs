@@ -83,6 +83,7 @@ namespace SyncDataloggerTime
             }
             catch (Exception ex)
             {
+                if (m_connection != null) m_connection.Abort();
                 m_connection = null;
                 Initialization();
                 logger.Error("GetQueueSize : " + ex.Message);

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Configuration;
 
 namespace SyncDataloggerTime
 {
@@ -16,16 +17,18 @@ namespace SyncDataloggerTime
         public static List<MsqClient> InitManager(string startTime)
         {
             List<MsqClient> msqClients = new List<MsqClient>();
+            // The lane databases' password comes from App.config.
+            string password = ConfigurationManager.AppSettings["LaneDbPassword"];
 
-            MsqClient msqClient1 = new MsqClient(GetQuery.GetConnectString("172.16.0.15", "ETC_MTC_LANE", "lane", "<db-password>", 3306),
+            MsqClient msqClient1 = new MsqClient(GetQuery.GetConnectString("172.16.0.15", "ETC_MTC_LANE", "lane", password, 3306),
                 startTime);
 
-            MsqClient msqClient2 = new MsqClient(GetQuery.GetConnectString("172.16.0.25", "ETC_MTC_LANE", "lane", "<db-password>", 3306),
+            MsqClient msqClient2 = new MsqClient(GetQuery.GetConnectString("172.16.0.25", "ETC_MTC_LANE", "lane", password, 3306),
                 startTime);
 
-            MsqClient msqClient3 = new MsqClient(GetQuery.GetConnectString("172.16.0.55", "ETC_MTC_LANE", "lane", "<db-password>", 3306),
+            MsqClient msqClient3 = new MsqClient(GetQuery.GetConnectString("172.16.0.55", "ETC_MTC_LANE", "lane", password, 3306),
                 startTime);
-            MsqClient msqClient4 = new MsqClient(GetQuery.GetConnectString("172.16.0.65", "ETC_MTC_LANE", "lane", "<db-password>", 3306),
+            MsqClient msqClient4 = new MsqClient(GetQuery.GetConnectString("172.16.0.65", "ETC_MTC_LANE", "lane", password, 3306),
                 startTime);
 
             msqClients.Add(msqClient1);

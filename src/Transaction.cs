@@ -213,6 +213,7 @@ namespace SyncDataloggerTime
                     System.IO.Directory.CreateDirectory(rootPath);
                     result = Path.Combine(rootPath, fileName);
                     Image.Save(result);
+                    Image.Dispose();
 
                 }
             }
@@ -224,24 +225,29 @@ namespace SyncDataloggerTime
         }
 
         /// <summary>
-        /// Copies the file over SCP and then deletes the local copy. The delete also runs when the
-        /// connection fails, because it does not check Connected.
+        /// Copies the file over SCP and then deletes the local copy. The local copy stays when the
+        /// connection or the copy fails.
         /// </summary>
         public static void CopyFile(string file, string host, string user, string password, string path)
         {
             try
             {
                 Scp scp = new Scp(host, user, password);
-                scp.Connect();
-
-                if (scp.Connected)
+                try
                 {
-                    scp.To(file, path);
-                    logger.Info(string.Format("Copy file name {0} to Server : {1} --> Done", file, path));
-                }
-                scp.Close();
+                    scp.Connect();
 
-                File.Delete(file);
+                    if (scp.Connected)
+                    {
+                        scp.To(file, path);
+                        logger.Info(string.Format("Copy file name {0} to Server : {1} --> Done", file, path));
+                        File.Delete(file);
+                    }
+                }
+                finally
+                {
+                    scp.Close();
+                }
             }
             catch (Exception ex)
             {

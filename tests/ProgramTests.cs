@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -14,16 +15,16 @@ namespace SyncDataloggerTime.Tests
         /// Starts the built program from a working folder that holds log4net.config, with a
         /// SyncDataloggerTime.dll.config written beside the program.
         /// </summary>
-        static Process Start(string workFolder, string storeFolder, StringBuilder output)
+        static Process Start(string workFolder, string storeFolder, StringBuilder output, int dbPort = 3306)
         {
             string program = typeof(GetQuery).Assembly.Location;
             File.WriteAllText(program + ".config", string.Format(@"<?xml version=""1.0"" encoding=""utf-8"" ?>
 <configuration><appSettings>
   <add key=""DbHost"" value=""127.0.0.1"" /><add key=""DbName"" value=""ETC_MTC_LANE"" />
-  <add key=""DbUser"" value=""lane"" /><add key=""DbPassword"" value=""lane"" /><add key=""DbPort"" value=""3306"" />
-  <add key=""BarcodeFilter"" value=""TRANS_VEH_NUMBER LIKE 'T1-%'"" /><add key=""StoreFolder"" value=""{0}"" />
+  <add key=""DbUser"" value=""lane"" /><add key=""DbPassword"" value=""lane"" /><add key=""DbPort"" value=""{1}"" />
+  <add key=""BarcodeFilter"" value=""(TRANS_VEH_NUMBER IS NULL OR TRANS_VEH_NUMBER LIKE 'T1-%')"" /><add key=""StoreFolder"" value=""{0}"" />
   <add key=""DelayTime"" value=""100"" /><add key=""StationName"" value=""ST1"" />
-</appSettings></configuration>", storeFolder));
+</appSettings></configuration>", storeFolder, dbPort));
             File.Copy("log4net.config", Path.Combine(workFolder, "log4net.config"), true);
             var info = new ProcessStartInfo("dotnet", "\"" + program + "\"")
             {
@@ -44,7 +45,7 @@ namespace SyncDataloggerTime.Tests
                 conn.Open();
                 var cmd = new MySqlCommand("INSERT INTO tc_transaction (TRANS_VEH_NUMBER, TRANS_MIX_IMG_LINK, TRANS_BEGIN) " +
                     "VALUES (@plate, @link, @begin); SELECT LAST_INSERT_ID();", conn);
-                cmd.Parameters.AddWithValue("@plate", plate);
+                cmd.Parameters.AddWithValue("@plate", (object)plate ?? DBNull.Value);
                 cmd.Parameters.AddWithValue("@link", link);
                 cmd.Parameters.AddWithValue("@begin", begin);
                 return Convert.ToInt32(cmd.ExecuteScalar());
@@ -102,6 +103,46 @@ namespace SyncDataloggerTime.Tests
                 finally { process.Kill(); process.WaitForExit(); }
                 lock (output) Assert.Contains("Get data start index : " + second + " ", output.ToString());
                 Assert.False(File.Exists(firstFile));
+            }
+            ClearRows();
+        }
+
+        [Fact]
+        public void SavesEveryRowInIdOrderLogsAFailedDownloadAndUsesTheConfiguredPort()
+        {
+            string work = Directory.CreateTempSubdirectory().FullName;
+            string store = Directory.CreateDirectory(Path.Combine(work, "images")).FullName;
+            ClearRows();
+            string root;
+            using (var server = Lane.Serve(request => Encoding.ASCII.GetBytes("image"), out root))
+            {
+                // The first row begins last, and 22 rows are pending: more than one read of 20.
+                var files = new List<string>();
+                files.Add("ST1_" + AddRow("T1-L", root + "l.jpg", "2026-12-02 10:00:00") + "_T1-L.jpg");
+                files.Add("ST1_" + AddRow(null, root + "n.jpg", "2026-12-01 09:00:00") + "_.jpg");
+                AddRow("T1-F", "http://127.0.0.1:1/f.jpg", "2026-12-01 09:00:01");
+                for (int i = 0; i < 19; i++)
+                    files.Add("ST1_" + AddRow("T1-E", root + "e.jpg", "2026-12-01 10:00:" + i.ToString("00")) + "_T1-E.jpg");
+
+                var output = new StringBuilder();
+                var process = Start(work, store, output);
+                try
+                {
+                    Assert.True(Lane.WaitFor(() => files.TrueForAll(f => Holds(Path.Combine(store, f), Encoding.ASCII.GetBytes("image")))));
+                }
+                finally { process.Kill(); process.WaitForExit(); }
+                lock (output) Assert.Contains("ERROR SyncDataloggerTime.Program - Load image gave error", output.ToString());
+
+                // No server listens on port 1, so no row is read.
+                string late = Path.Combine(store, "ST1_" + AddRow("T1-P", root + "p.jpg", "2026-12-01 11:00:00") + "_T1-P.jpg");
+                output = new StringBuilder();
+                process = Start(work, store, output, 1);
+                try
+                {
+                    Assert.True(Lane.WaitFor(() => { lock (output) return output.ToString().Contains("ERROR SyncDataloggerTime.GetQuery - GetVehicleList"); }));
+                }
+                finally { process.Kill(); process.WaitForExit(); }
+                Assert.False(File.Exists(late));
             }
             ClearRows();
         }

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Text;
 using RabbitMQ.Client;
 using SyncDataloggerTime;
@@ -9,9 +10,9 @@ namespace SyncDataloggerTime.Tests
     public class RabbitmqTests
     {
         /// <summary>
-        /// The caller's broker layout: a fanout exchange and a durable queue of one new name, bound.
+        /// The caller's broker layout: a fanout exchange and a queue of one new name, bound.
         /// </summary>
-        static string DeclareQueue(string virtualHost)
+        static string DeclareQueue(string virtualHost, bool durable = true)
         {
             string name = "lane-" + Guid.NewGuid().ToString("N");
             var factory = new ConnectionFactory() { HostName = "localhost", VirtualHost = virtualHost };
@@ -19,10 +20,25 @@ namespace SyncDataloggerTime.Tests
             using (var channel = connection.CreateModel())
             {
                 channel.ExchangeDeclare(name, ExchangeType.Fanout, true);
-                channel.QueueDeclare(name, true, false, false, null);
+                channel.QueueDeclare(name, durable, false, false, null);
                 channel.QueueBind(name, name, "");
             }
             return name;
+        }
+
+        /// <summary>
+        /// Open TCP connections from this machine to the broker's port 5672 (hex 1628).
+        /// </summary>
+        static int BrokerConnections()
+        {
+            int count = 0;
+            foreach (string table in new[] { "/proc/net/tcp", "/proc/net/tcp6" })
+                foreach (string line in File.ReadAllLines(table))
+                {
+                    string[] fields = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                    if (fields[2].EndsWith(":1628") && fields[3] == "01") count++;
+                }
+            return count;
         }
 
         static byte[] Bytes(string text)
@@ -85,6 +101,26 @@ namespace SyncDataloggerTime.Tests
             reciver.DeleteMessage();
             reciver.Disconnect();
             Assert.False(reciver.IsConnect());
+        }
+
+        [Fact]
+        public void GetQueueSizeOnAMismatchedQueueReconnectsAndClosesTheOldConnection()
+        {
+            // The queue is not durable, so the durable QueueDeclare in GetQueueSize fails.
+            string queue = DeclareQueue("/", false);
+            var sender = new RabbitmqSender("localhost", "guest", "guest", 5672, "/", queue);
+            var reciver = new RabbitmqReciver("localhost", "guest", "guest", 5672, "/", queue);
+            sender.Initialization();
+            reciver.Initialization();
+            int open = BrokerConnections();
+
+            Assert.Equal(0, sender.GetQueueSize());
+            Assert.Equal(0, reciver.GetQueueSize());
+
+            Assert.True(sender.IsConnect() && reciver.IsConnect());
+            Assert.True(Lane.WaitFor(() => BrokerConnections() == open));
+            sender.Disconnect();
+            reciver.Disconnect();
         }
     }
 }
