@@ -38,6 +38,19 @@ namespace SyncDataloggerTime.Tests
             return process;
         }
 
+        /// <summary>
+        /// Runs the program until done() holds, and stops it. Fails when 30 s pass first.
+        /// </summary>
+        static void RunUntil(string workFolder, string storeFolder, StringBuilder output, Func<bool> done, int dbPort = 3306)
+        {
+            var process = Start(workFolder, storeFolder, output, dbPort);
+            try
+            {
+                Assert.True(Lane.WaitFor(done));
+            }
+            finally { process.Kill(); process.WaitForExit(); }
+        }
+
         static int AddRow(string plate, string link, string begin)
         {
             using (var conn = new MySqlConnection(Lane.ConnectString))
@@ -82,25 +95,15 @@ namespace SyncDataloggerTime.Tests
                 string firstFile = Path.Combine(store, "ST1_" + first + "_T1-A.jpg");
                 string secondFile = Path.Combine(store, "ST1_" + second + "_T1-B.jpg");
 
-                var process = Start(work, store, new StringBuilder());
-                try
-                {
-                    Assert.True(Lane.WaitFor(() => Holds(firstFile, Encoding.ASCII.GetBytes("image of /a.jpg"))
-                        && Holds(secondFile, Encoding.ASCII.GetBytes("image of /b.jpg"))));
-                }
-                finally { process.Kill(); process.WaitForExit(); }
+                RunUntil(work, store, new StringBuilder(), () => Holds(firstFile, Encoding.ASCII.GetBytes("image of /a.jpg"))
+                    && Holds(secondFile, Encoding.ASCII.GetBytes("image of /b.jpg")));
                 Assert.Equal(2, Directory.GetFiles(store).Length);
 
                 // The restart reads from the newest file's id, so the first row is not fetched again.
                 File.Delete(firstFile);
                 int third = AddRow("T1-C", root + "c.jpg", "2026-12-01 10:00:03");
                 var output = new StringBuilder();
-                process = Start(work, store, output);
-                try
-                {
-                    Assert.True(Lane.WaitFor(() => Holds(Path.Combine(store, "ST1_" + third + "_T1-C.jpg"), Encoding.ASCII.GetBytes("image of /c.jpg"))));
-                }
-                finally { process.Kill(); process.WaitForExit(); }
+                RunUntil(work, store, output, () => Holds(Path.Combine(store, "ST1_" + third + "_T1-C.jpg"), Encoding.ASCII.GetBytes("image of /c.jpg")));
                 lock (output) Assert.Contains("Get data start index : " + second + " ", output.ToString());
                 Assert.False(File.Exists(firstFile));
             }
@@ -125,23 +128,13 @@ namespace SyncDataloggerTime.Tests
                     files.Add("ST1_" + AddRow("T1-E", root + "e.jpg", "2026-12-01 10:00:" + i.ToString("00")) + "_T1-E.jpg");
 
                 var output = new StringBuilder();
-                var process = Start(work, store, output);
-                try
-                {
-                    Assert.True(Lane.WaitFor(() => files.TrueForAll(f => Holds(Path.Combine(store, f), Encoding.ASCII.GetBytes("image")))));
-                }
-                finally { process.Kill(); process.WaitForExit(); }
+                RunUntil(work, store, output, () => files.TrueForAll(f => Holds(Path.Combine(store, f), Encoding.ASCII.GetBytes("image"))));
                 lock (output) Assert.Contains("ERROR SyncDataloggerTime.Program - Load image gave error", output.ToString());
 
                 // No server listens on port 1, so no row is read.
                 string late = Path.Combine(store, "ST1_" + AddRow("T1-P", root + "p.jpg", "2026-12-01 11:00:00") + "_T1-P.jpg");
                 output = new StringBuilder();
-                process = Start(work, store, output, 1);
-                try
-                {
-                    Assert.True(Lane.WaitFor(() => { lock (output) return output.ToString().Contains("ERROR SyncDataloggerTime.GetQuery - GetVehicleList"); }));
-                }
-                finally { process.Kill(); process.WaitForExit(); }
+                RunUntil(work, store, output, () => { lock (output) return output.ToString().Contains("ERROR SyncDataloggerTime.GetQuery - GetVehicleList"); }, 1);
                 Assert.False(File.Exists(late));
             }
             ClearRows();
