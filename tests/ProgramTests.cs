@@ -154,7 +154,7 @@ namespace SyncDataloggerTime.Tests
         [Fact]
         public void LoggerWritesEveryLevelToTheConfiguredLog()
         {
-            Logger logger = LogManager.GetLogger("J2");
+            Logger logger = LogManager.GetLogger("LoggerTest");
             string mark = Guid.NewGuid().ToString("N");
             logger.Info("info " + mark);
             logger.Debug("debug " + mark);
@@ -162,7 +162,7 @@ namespace SyncDataloggerTime.Tests
             logger.Error("error " + mark);
             logger.Fatal("fatal " + mark);
             string log = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", "SyncDataloggerTime.log"));
-            foreach (string level in new[] { "INFO  J2 - info ", "DEBUG J2 - debug ", "WARN  J2 - warn ", "ERROR J2 - error ", "FATAL J2 - fatal " })
+            foreach (string level in new[] { "INFO  LoggerTest - info ", "DEBUG LoggerTest - debug ", "WARN  LoggerTest - warn ", "ERROR LoggerTest - error ", "FATAL LoggerTest - fatal " })
                 Assert.Contains(level + mark, log);
         }
     }
