@@ -33,7 +33,6 @@ namespace SyncDataloggerTime
             }
             catch (Exception ex)
             {
-                var mes = ex.Message;
                 logger.Error("InsertInfo" + ex.Message);
             }
             return flag;
@@ -48,7 +47,6 @@ namespace SyncDataloggerTime
             }
             catch (Exception ex)
             {
-                var mes = ex.Message;
                 logger.Error("InsertInfo" + ex.Message);
             }
             return flag;

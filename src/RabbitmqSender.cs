@@ -92,7 +92,7 @@ namespace SyncDataloggerTime
         }
         public bool IsConnect()
         {
-            if (m_connection != null && m_connection.IsOpen==true) return true;
+            if (m_connection != null && m_connection.IsOpen) return true;
             else return false;
         }
 

@@ -183,9 +183,8 @@ namespace SyncDataloggerTime
                     result = System.Convert.ToBase64String(buff);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string Msg = ex.Message;
             }
             return result;
         }
@@ -217,9 +216,8 @@ namespace SyncDataloggerTime
 
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string Msg = ex.Message;
             }
             return result;
         }
@@ -249,9 +247,8 @@ namespace SyncDataloggerTime
                     scp.Close();
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string Msg = ex.Message;
             }
         }
     }
