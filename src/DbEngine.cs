@@ -18,10 +18,10 @@ namespace SyncDataloggerTime
         public static int ExecuteReader(string connectString, string StoreName, DataTable dtTable, params object[] paras)
         {
             int result = 0;
-            using (var kn = new MySqlConnection(connectString))
+            using (var conn = new MySqlConnection(connectString))
             {
-                kn.Open();
-                var cmd = new MySqlCommand(StoreName, kn);
+                conn.Open();
+                var cmd = new MySqlCommand(StoreName, conn);
                 cmd.CommandType = CommandType.StoredProcedure;
                 cmd.CommandTimeout = 120;
                 // DeriveParameters asks the server for the procedure's parameter list, so paras
@@ -55,10 +55,10 @@ namespace SyncDataloggerTime
         /// </summary>
         public static bool ExecuteNonQuery(string connectString, string StoreName, params object[] paras)
         {
-            using (var kn = new MySqlConnection(connectString))
+            using (var conn = new MySqlConnection(connectString))
             {
-                kn.Open();
-                var cmd = new MySqlCommand(StoreName, kn);
+                conn.Open();
+                var cmd = new MySqlCommand(StoreName, conn);
                 cmd.CommandType = CommandType.StoredProcedure;
                 MySqlCommandBuilder.DeriveParameters(cmd);
                 int i = 0;
@@ -81,10 +81,10 @@ namespace SyncDataloggerTime
         /// </summary>
         public static object ExecuteScalar(string connectString, string StoreName, params object[] paras)
         {
-            using (var kn = new MySqlConnection(connectString))
+            using (var conn = new MySqlConnection(connectString))
             {
-                kn.Open();
-                var cmd = new MySqlCommand(StoreName, kn);
+                conn.Open();
+                var cmd = new MySqlCommand(StoreName, conn);
                 cmd.CommandType = CommandType.StoredProcedure;
                 MySqlCommandBuilder.DeriveParameters(cmd);
                 int i = 0;
